@@ -8,7 +8,8 @@ namespace PlasmaTapUploader.Tests {
     public void SmokeBuildsTheWindow() {
       string output;
       Assert.Equal(0, Helpers.Run("--smoke", out output));
-      Assert.Equal("Oberflaeche bereit: 12 Steuerelemente.", output);
+      // Mono may add an X locale warning on stderr, after the program's own line.
+      Assert.Equal("Oberflaeche bereit: 12 Steuerelemente.", output.Split('\n')[0]);
     }
 
     [Fact]
