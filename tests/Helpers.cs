@@ -57,7 +57,9 @@ namespace PlasmaTapUploader.Tests {
         Directory.CreateDirectory(Path.Combine(tree, "release"));
         Directory.CreateDirectory(Path.Combine(tree, "include"));
         File.WriteAllText(Path.Combine(tree, "include", "config.h"), configText);
-        File.Copy(exe, exe = Path.Combine(tree, "release", "TAP-Uploader.exe"));
+        string copy = Path.Combine(tree, "release", "TAP-Uploader.exe");
+        File.Copy(exe, copy);
+        exe = copy;
       }
       ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + exe + "\" " + argument) {
         UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true

@@ -19,12 +19,14 @@ namespace PlasmaTapUploader.Tests {
         .Invoke(form, new object[] { new DragEventArgs(data, 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy) });
     }
 
+    // The count line reads "Lade Programmliste..." from the constructor and from each refresh
+    // until the load completes, so this also waits for a Shown that has not fired yet.
     private static void WaitForList(MainForm form) {
       DateTime end = DateTime.Now.AddSeconds(30);
-      do {
+      while (Get<Label>(form, "remoteStatus").Text == "Lade Programmliste..." && DateTime.Now < end) {
         Application.DoEvents();
         Thread.Sleep(20);
-      } while (!Get<Button>(form, "refreshButton").Enabled && DateTime.Now < end);
+      }
     }
 
     [Fact]
@@ -55,6 +57,7 @@ namespace PlasmaTapUploader.Tests {
       File.WriteAllText(file, "G0");
 
       using (var form = new MainForm(Helpers.Load(Helpers.Shipped))) {
+        // PerformClick needs a visible button; the list load that Show starts is let finish.
         form.Show();
         WaitForList(form);
         Drop(form, file);
